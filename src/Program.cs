@@ -33,18 +33,18 @@ namespace ImagesInfo
             badCount = args0.Last();
             
             var program = new Program();
-            var subPath = $@"output_g{goodCount}_b{badCount}\";
+            var subPath = $@"output_g{goodCount}_b{badCount}/";
                 // Removing earlier output matters because the .dat lists are appended to, and old
                 // lines would otherwise remain.
                 Clear(subPath);
                 Directory.CreateDirectory(subPath);
             Directory.CreateDirectory(subPath + "Cascade");
-            File.WriteAllText(subPath + @"Cascade\help.txt", "служебный файл");
+            File.WriteAllText(subPath + @"Cascade/help.txt", "служебный файл");
 
             var work = new[]
             {
-                Task.Run(() => program.ProcessFolder(@"input\Good", subPath + @"Good", subPath + @"Good.dat", "Good", true, goodCount)),
-                Task.Run(() => program.ProcessFolder(@"input\Bad", subPath + @"Bad", subPath + @"Bad.dat", "Bad", false, badCount)),
+                Task.Run(() => program.ProcessFolder(@"input/Good", subPath + @"Good", subPath + @"Good.dat", "Good", true, goodCount)),
+                Task.Run(() => program.ProcessFolder(@"input/Bad", subPath + @"Bad", subPath + @"Bad.dat", "Bad", false, badCount)),
                 Task.Run(() => OutPutProgress()),
             };
 
@@ -119,7 +119,7 @@ namespace ImagesInfo
             int height;
             var data = ConvertPngToJpg(File.ReadAllBytes(sourcePath),out width, out height);
 
-            File.WriteAllBytes(string.Format(@"{0}\{1}.jpg", targetFolder, number), data);
+            File.WriteAllBytes(string.Format(@"{0}/{1}.jpg", targetFolder, number), data);
 
             string info = string.Format(@"{0}\{1}", infoFilePrefix, number);
             // With size, the line names the whole image as one object. For example, "Good\3.jpg  1
