@@ -11,6 +11,7 @@ namespace ImagesInfo
     class Program
     {
         static volatile int progress = 0;
+        static volatile int lacking = 0;
         static int goodCount;
         static int badCount;
         static void Main(string[] args)
@@ -74,8 +75,9 @@ namespace ImagesInfo
         {
             Console.WriteLine("START");
             int prevProgress=0;
-            // Polling stops only once the counter reaches the combined requested total.
-            while (progress < goodCount + badCount)
+            // Polling stops once the counter reaches the combined requested total, less the images
+            // that the folders lack.
+            while (progress < goodCount + badCount - lacking)
             {
                 if (prevProgress != progress)
                 {
@@ -85,7 +87,7 @@ namespace ImagesInfo
                 Task.Delay(100).Wait();
             }
             // This prints the final count when the last increments landed after the final poll.
-            if (prevProgress!= goodCount + badCount)
+            if (prevProgress!= progress)
             {
                 Console.WriteLine("{0}/{1}", progress, goodCount + badCount);
             }
@@ -107,6 +109,9 @@ namespace ImagesInfo
             // names match the .dat entries.
             var number = 0;
             var files = Directory.GetFiles(sourceFolder);
+#pragma warning disable 420
+            Interlocked.Add(ref lacking, Math.Max(0, count - files.Length));
+#pragma warning restore 420
             foreach (var sourcePath in GetPartOfFiles(count, files))
             {
                 ProcessImage(sourcePath, targetFolder, number++, infoFilePath, infoFilePrefix, withSize);

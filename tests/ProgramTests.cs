@@ -83,5 +83,13 @@ namespace ImagesInfo.Tests
             Assert.Single(File.ReadAllLines(Path.Combine(folder, "output_g1_b1/Good.dat")));
             Assert.Single(File.ReadAllLines(Path.Combine(folder, "output_g1_b1/Bad.dat")));
         }
+
+        [Fact]
+        public void EndsWhenAFolderHoldsFewerImagesThanAsked()
+        {
+            var folder = NewFolder();
+            Assert.Equal("END", Run(folder, "5 1").Last());
+            Assert.Equal(3, File.ReadAllLines(Path.Combine(folder, "output_g5_b1/Good.dat")).Length);
+        }
     }
 }
