@@ -76,7 +76,7 @@ namespace ImagesInfo
             Console.WriteLine("START");
             int prevProgress=0;
             // Polling stops once the counter reaches the combined requested total, less the images
-            // that the folders lack.
+            // that the folders lack or could not give.
             while (progress < goodCount + badCount - lacking)
             {
                 if (prevProgress != progress)
@@ -99,7 +99,11 @@ namespace ImagesInfo
         {
             // Sorting by a random key shuffles the files. Take returns every file when there are
             // fewer than count.
-            return files.OrderBy(x => rnd.Next()).Take(count).ToArray();
+            // Both folder tasks shuffle at once, and Random is not thread-safe.
+            lock (rnd)
+            {
+                return files.OrderBy(x => rnd.Next()).Take(count).ToArray();
+            }
         }
 
         void ProcessFolder(string sourceFolder, string targetFolder, string infoFilePath, string infoFilePrefix, bool withSize, int count)
@@ -108,13 +112,22 @@ namespace ImagesInfo
             // Numbering restarts at zero for each folder, giving 0.jpg, 1.jpg and so on. These
             // names match the .dat entries.
             var number = 0;
-            var files = Directory.GetFiles(sourceFolder);
-#pragma warning disable 420
-            Interlocked.Add(ref lacking, Math.Max(0, count - files.Length));
-#pragma warning restore 420
-            foreach (var sourcePath in GetPartOfFiles(count, files))
+            try
             {
-                ProcessImage(sourcePath, targetFolder, number++, infoFilePath, infoFilePrefix, withSize);
+                var files = Directory.GetFiles(sourceFolder);
+                foreach (var sourcePath in GetPartOfFiles(count, files))
+                {
+                    ProcessImage(sourcePath, targetFolder, number, infoFilePath, infoFilePrefix, withSize);
+                    number++;
+                }
+            }
+            finally
+            {
+                // What the folder lacks, or what was left when an image or the folder could not be
+                // read, ends the progress polling all the same.
+#pragma warning disable 420
+                Interlocked.Add(ref lacking, count - number);
+#pragma warning restore 420
             }
         }
 
@@ -149,10 +162,12 @@ namespace ImagesInfo
                 using (MemoryStream jpgStream = new MemoryStream())
                 {
                     // Width and height come from the decoded source image, before JPEG encoding.
-                    Image image = Image.FromStream(pngStream);
-                    width = image.Width;
-                    height = image.Height;
-                    image.Save(jpgStream, ImageFormat.Jpeg);
+                    using (Image image = Image.FromStream(pngStream))
+                    {
+                        width = image.Width;
+                        height = image.Height;
+                        image.Save(jpgStream, ImageFormat.Jpeg);
+                    }
 
                     return jpgStream.ToArray();
                 }

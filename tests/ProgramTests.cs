@@ -11,7 +11,7 @@ namespace ImagesInfo.Tests
         static readonly string root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
 
         // Starts the built program with mono in a new folder holding a copy of tests/input.
-        static string[] Run(string folder, string arguments)
+        static string[] Run(string folder, string arguments, int exitCode = 0)
         {
             var start = new ProcessStartInfo("mono", Path.Combine(root, "src/bin/Debug/net48/ImagesInfo.exe") + " " + arguments)
             {
@@ -26,7 +26,7 @@ namespace ImagesInfo.Tests
                     process.Kill(true);
                     Assert.Fail("ImagesInfo did not end within 30 s");
                 }
-                Assert.Equal(0, process.ExitCode);
+                Assert.Equal(exitCode, process.ExitCode);
                 return output.Result.Split('\n', StringSplitOptions.RemoveEmptyEntries);
             }
         }
@@ -90,6 +90,9 @@ namespace ImagesInfo.Tests
             var folder = NewFolder();
             Assert.Equal("END", Run(folder, "5 1").Last());
             Assert.Equal(3, File.ReadAllLines(Path.Combine(folder, "output_g5_b1/Good.dat")).Length);
+            // An image that can't be read fails the run, which still ends.
+            File.WriteAllText(Path.Combine(folder, "input/Bad/notes.txt"), "not an image");
+            Assert.Equal("END", Run(folder, "1 5", 1).Last());
         }
     }
 }
