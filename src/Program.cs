@@ -16,7 +16,7 @@ namespace ImagesInfo
         static int badCount;
         static void Main(string[] args)
         {
-            var args0 = args.Select(
+            var counts = args.Select(
                         x =>
                         {
                             int n;
@@ -25,13 +25,13 @@ namespace ImagesInfo
             // Arguments that are not integers or are not above zero are dropped first, so exactly
             // two positive values must remain. With "10 x 20" the first becomes the good count and
             // the last the bad count.
-            if (args0.Length!=2)
+            if (counts.Length!=2)
             {
                 Console.WriteLine("Нужно два параметра больше 0, количество хороших и плохих изображений");
                 return;
             }
-            goodCount = args0.First();
-            badCount = args0.Last();
+            goodCount = counts.First();
+            badCount = counts.Last();
             
             var program = new Program();
             var subPath = $@"output_g{goodCount}_b{badCount}/";
